@@ -12,17 +12,6 @@ using Microsoft.Win32.SafeHandles;
 
 internal static partial class RaldaniaWindowsBrokerNative {
     internal sealed partial class RuntimeSerialization : IDisposable {
-        private static readonly object LocalGate = new object();
-        private static readonly HashSet<uint> OwnedThreads = new HashSet<uint>();
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RuntimeMarkerInfo {
-            internal uint Attributes; internal uint CreatedLow; internal uint CreatedHigh;
-            internal uint AccessLow; internal uint AccessHigh; internal uint WriteLow;
-            internal uint WriteHigh; internal uint Volume; internal uint SizeHigh;
-            internal uint SizeLow; internal uint Links; internal uint IndexHigh; internal uint IndexLow;
-        }
-        internal enum Result { Acquired = 0, Abandoned = 1, Timeout = 2, Absent = 3, Denied = 4,
-            Failed = 5, Poisoned = 6, Recursive = 7 }
         private readonly List<IntPtr> directoryPins = new List<IntPtr>();
         private void PinPath(string path) {
             string full = Path.GetFullPath(path);
@@ -334,34 +323,6 @@ internal static partial class RaldaniaWindowsBrokerNative {
             // The returned identity is the volume serial plus the 64-bit file index, e.g.
             // "0000abcd:0000000100000002". It names the file object rather than its path.
             return info.Volume.ToString("x8") + ":" + info.IndexHigh.ToString("x8") + info.IndexLow.ToString("x8");
-        }
-        internal static string Marker(string file, bool create) {
-            IntPtr security = create ? Security() : IntPtr.Zero;
-            IntPtr handle = IntPtr.Zero;
-            try {
-                if (create) {
-                    SecurityAttributes attributes = new SecurityAttributes();
-                    attributes.Length = Marshal.SizeOf(typeof(SecurityAttributes));
-                    attributes.SecurityDescriptor = security; attributes.InheritHandle = 0;
-                    // Share mode 0 with creation mode 1 (create new) fails when the marker already
-                    // exists, so a marker is created once and exclusively.
-                    handle = CreateMarker(file, 0x80000000u | 0x40000000u | 0x00020000u, 0u, ref attributes, 1u,
-                        0x00200000u, IntPtr.Zero);
-                } else handle = CreateFile(file, 0x80000000u | 0x00020000u, 1u, IntPtr.Zero, 3u, 0x00200000u, IntPtr.Zero);
-                if (handle == InvalidHandleValue) throw new IOException("runtime_marker_unavailable");
-                NonInherited(handle); CheckSecurity(handle, 1, false);
-                RuntimeMarkerInfo info;
-                if (!GetMarkerInfo(handle, out info) || (info.Attributes & 0x410u) != 0 ||
-                    info.Links != 1 || info.SizeHigh != 0 || info.SizeLow != 0)
-                    throw new IOException("runtime_marker_invalid");
-                if (create && !FlushFileBuffers(handle)) throw new IOException("runtime_marker_flush");
-                return info.Volume.ToString("x8") + ":" + info.IndexHigh.ToString("x8") + info.IndexLow.ToString("x8");
-            }
-            finally {
-                if (security != IntPtr.Zero) LocalFree(security);
-                if (handle != IntPtr.Zero && handle != InvalidHandleValue && !CloseHandle(handle))
-                    throw new IOException("runtime_marker_close_failed");
-            }
         }
     }
 

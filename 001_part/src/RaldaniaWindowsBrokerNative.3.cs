@@ -173,7 +173,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                 if (lifetime.Outcome == RuntimeSerialization.Result.Abandoned) { lifetime.RecordAbandonment(Home); throw new IOException("runtime_servicing_recovery_required"); }
                 // The inherited owner handle must be the same kernel object as the lifetime owner
                 // that is opened here.
-                if (lifetime.Outcome != RuntimeSerialization.Result.Owned || !SameObject(owner, lifetime.NativeHandle)) throw new IOException("profile_child_owner_object");
+                if (lifetime.Outcome != RuntimeSerialization.Result.Acquired || !SameObject(owner, lifetime.NativeHandle)) throw new IOException("profile_child_owner_object");
                 Dictionary<string,object> selection = RuntimeReadRecord(Path.Combine(Home, "runtime", "current"));
                 Dictionary<string,object> servicing = RuntimeServicingRead(Home, selection);
                 // The handoff must name the servicing generation and payload digest of the
@@ -367,14 +367,14 @@ internal static partial class RaldaniaWindowsBrokerNative
                     current = RuntimeSerialization.CreateController(home, deadline);
                     // After an abandoned controller, finding an owned or abandoned owner means
                     // recovery is needed.
-                    if (controllerAbandoned && (current.Outcome == RuntimeSerialization.Result.Owned || current.Outcome == RuntimeSerialization.Result.Abandoned)) { current.RecordAbandonment(home); current.Dispose(); current = null; throw new IOException("runtime_servicing_recovery_required"); }
+                    if (controllerAbandoned && (current.Outcome == RuntimeSerialization.Result.Acquired || current.Outcome == RuntimeSerialization.Result.Abandoned)) { current.RecordAbandonment(home); current.Dispose(); current = null; throw new IOException("runtime_servicing_recovery_required"); }
                 }
                 finally { controllerHeld = held; }
             }
             try
             {
                 if (current.Outcome == RuntimeSerialization.Result.Abandoned) { current.RecordAbandonment(home); throw new IOException("runtime_servicing_recovery_required"); }
-                if (current.Outcome != RuntimeSerialization.Result.Owned) throw new IOException("runtime_owner_" + current.Outcome.ToString().ToLowerInvariant());
+                if (current.Outcome != RuntimeSerialization.Result.Acquired) throw new IOException("runtime_owner_" + current.Outcome.ToString().ToLowerInvariant());
                 current.RequireOwned(); CheckDeadline(deadline);
                 return current;
             }

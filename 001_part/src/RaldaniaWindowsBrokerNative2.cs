@@ -75,8 +75,13 @@ internal static partial class RaldaniaWindowsBrokerNative {
           header[5] != "status" && header[5] != "shutdown") {
         throw new NativeFailure(70);
       }
-      // Every request header, even a fully valid one, ends in this failure.
-      throw new NativeFailure(70);
+      if (header[4] != RuntimeProfileChild.Generation) {
+        throw new NativeFailure(70);
+      }
+      return new PhaseEnvelope {
+        Tuple = string.Join("\t", header, 1, 7), RequestId = header[1],
+        Operation = header[5], Instance = header[6], Deadline = arrivalTick
+      };
     }
     internal static bool Terminal(byte[] bytes) {
       string[] header = Header(bytes);
@@ -184,6 +189,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
       return Encoding.UTF8.GetBytes(record + response);
     }
     private void SealIngressAudit(string header) {
+      RuntimeSerialization.SealPhaseAudit(RuntimeProfileChild.Home, Tuple, header);
     }
   }
 }

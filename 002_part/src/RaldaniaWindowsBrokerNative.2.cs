@@ -35,6 +35,9 @@ internal static partial class RaldaniaWindowsBrokerNative {
     return 0;
   }
 
+  // The repeat shipped in 002_part, kept as shipped; the program calls the copy in 001_part.
+  private static class RepeatedHelpers {
+
   private static void HandlePublicConnection(
       NamedPipeServerStream publicPipe, PrivateMultiplexer privateTransport,
       TokenIdentity ownerIdentity, HostConfiguration configuration) {
@@ -679,5 +682,6 @@ internal static partial class RaldaniaWindowsBrokerNative {
       IsElevated = ReadTokenElevation(token),
       IntegritySid = ReadTokenIntegritySid(token),
     };
+  }
   }
 }

@@ -91,7 +91,8 @@ internal static partial class RaldaniaWindowsBrokerNative {
         }
     }
 
-    internal static class RuntimeProfileChild {
+    // The repeat shipped in 002_part, kept as shipped; the program calls the copy in 001_part.
+    internal static class RuntimeProfileChildRepeat {
         /// <summary>
         /// A frame holds nine 64-bit words (9 × 8 = 72 bytes): magic, opcode, sequence, word 3,
         /// expiry tick, work volume, work id, instance nonce and signal handle.

@@ -55,7 +55,9 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             // One deadline covers the whole startup handshake: identity line, peer line,
             // connection and begin line.
-            long deadlineTicks = DeadlineAfter(StartupHandshakeTimeoutMilliseconds);
+            long deadlineTicks = DeadlineAfter(RuntimeProfileChild.IdleAccount
+                ? RuntimeProfileChild.IdentityBudget(StartupHandshakeTimeoutMilliseconds)
+                : StartupHandshakeTimeoutMilliseconds);
             TokenIdentity wrapperIdentity = ReadCurrentIdentity();
             RequireOrdinaryIdentity(wrapperIdentity, 65);
             ProcessProof wrapperProof = ReadProcessProof(currentParent, expectedParent);
@@ -245,6 +247,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                     byte[] response = null;
                     try
                     {
+                        AdmitAccountRequest();
                         RequireProcessAlive(currentParent, 65);
                         if (requestType
                             == (uint)AccountRpcMessageTypes.ReleaseRequest)
@@ -414,6 +417,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         // after every iteration.
                         Clear(request);
                         Clear(response);
+                        EndAccountRequest();
                     }
                 }
                 throw new NativeFailure(67);
