@@ -90,7 +90,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         }
         using (HMACSHA256 hmac = new HMACSHA256(key))
         {
-            return text + "\t" + AccountHex(hmac.ComputeHash(Encoding.ASCII.GetBytes(text)));
+            return text + "\t" + LowerHex(hmac.ComputeHash(Encoding.ASCII.GetBytes(text)));
         }
     }
 
@@ -147,20 +147,20 @@ internal static partial class RaldaniaWindowsBrokerNative
     {
         byte[][] parts = AccountRpcTransfer(delegate
         {
-            byte[] header = AccountRpcExact(pipe, AccountRpcHeaderBytes);
+            byte[] header = ReadExactly(pipe, AccountRpcHeaderBytes);
             uint length = BitConverter.ToUInt32(header, 8);
             if (length > MaximumFrameBytes)
             {
                 throw new NativeFailure(67);
             }
-            byte[] body = AccountRpcExact(pipe, (int)length);
-            return new byte[][] { header, body, AccountRpcExact(pipe, AccountRpcMacBytes) };
+            byte[] body = ReadExactly(pipe, (int)length);
+            return new byte[][] { header, body, ReadExactly(pipe, AccountRpcMacBytes) };
         }, bounded);
         // The MAC is compared before any header field is trusted, so a forged frame cannot probe
         // which sequence or type the session expects.
         bool authentic = FixedEquals(
-            AccountHex(AccountRpcMac(key, nonce, parts[0], parts[1])),
-            AccountHex(parts[2]));
+            LowerHex(AccountRpcMac(key, nonce, parts[0], parts[1])),
+            LowerHex(parts[2]));
         if (!authentic || BitConverter.ToUInt32(parts[0], 4) != sequence)
         {
             Clear(parts[1]);
@@ -175,23 +175,6 @@ internal static partial class RaldaniaWindowsBrokerNative
         return bounded ? RunTimed(work, StartupHandshakeTimeoutMilliseconds, 67) : work();
     }
 
-    private static byte[] AccountRpcExact(Stream pipe, int length)
-    {
-        byte[] buffer = new byte[length];
-        int offset = 0;
-        while (offset < length)
-        {
-            int read = pipe.Read(buffer, offset, length - offset);
-            if (read <= 0)
-            {
-                Clear(buffer);
-                throw new NativeFailure(67);
-            }
-            offset += read;
-        }
-        return buffer;
-    }
-
     private static byte[] AccountRpcMac(byte[] key, string nonce, byte[] header, byte[] body)
     {
         using (HMACSHA256 hmac = new HMACSHA256(key))
@@ -204,16 +187,11 @@ internal static partial class RaldaniaWindowsBrokerNative
         }
     }
 
-    private static string AccountHex(byte[] value)
-    {
-        return BitConverter.ToString(value).Replace("-", "").ToLowerInvariant();
-    }
-
     private static string CredentialWitness(byte[] blob)
     {
         using (SHA256 sha = SHA256.Create())
         {
-            return AccountHex(sha.ComputeHash(blob));
+            return LowerHex(sha.ComputeHash(blob));
         }
     }
 

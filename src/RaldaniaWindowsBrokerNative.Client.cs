@@ -84,7 +84,8 @@ internal static partial class RaldaniaWindowsBrokerNative
                 }
             }
             // Only every instance being busy is retried, and only while the endpoint timeout
-            // lasts; a missing pipe or any other error refuses the endpoint.
+            // lasts; a missing pipe or any other error refuses the endpoint. The wait's own result
+            // is not needed: the next CreateFile tells what became of the pipe.
             if (Marshal.GetLastWin32Error() != ErrorPipeBusy) throw new NativeFailure(66);
             WaitNamedPipe(path, unchecked((uint)RemainingMilliseconds(deadline, 66)));
         }

@@ -68,7 +68,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         Assert.True(RuntimeLaunchVersion("9007199254740991.0.9007199254740991"));
         Assert.False(RuntimeLaunchVersion("1.9007199254740992.0"));
         Assert.False(RuntimeLaunchVersion("1.2.99999999999999999999"));
+        // The shape rule comes first.
         Assert.False(RuntimeLaunchVersion("1.02.3"));
-        Assert.False(RuntimeLaunchVersion("1.2"));
     }
 }

@@ -583,6 +583,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         // Expiry before arrival refuses instead of admitting
                         // private request work.
                         response = phase.RefuseArrival();
+                        WriteFrame(publicPipe, response, exchangeDeadline);
                         return;
                     }
                     // The exchange deadline can only shrink to the phase deadline. It is never
