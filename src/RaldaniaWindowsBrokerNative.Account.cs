@@ -256,12 +256,6 @@ internal static partial class RaldaniaWindowsBrokerNative
     {
         released = false;
         authority.ReadSnapshot();
-        // External mode announces no witness schema in its hello, and the credential is only
-        // touched while this process holds the account lock itself.
-        if (!authority.OwnsAccountLock)
-        {
-            throw new NativeFailure(67);
-        }
         if (type == (uint)AccountRpcMessageTypes.WitnessReadRequest)
         {
             if (request.Length != 0)
