@@ -34,17 +34,20 @@ internal static partial class RaldaniaWindowsBrokerNative
 
     private static void CheckPhaseRequestRefusedBeforeAdmission()
     {
-        // Read refuses a request for another broker instance or without the V2 tag before its
-        // clock is read; the generation check comes after that tick64 read, which is Windows only.
+        // Read refuses a request for another broker instance, without the V2 tag or of another
+        // generation before its clock (tick64, Windows only) is read.
         HostConfiguration configuration = new HostConfiguration { BrokerInstance = HostInstance };
+        RuntimeProfileChild.Generation = "4";
         foreach (string header in new[] {
             "RALDANIA_REQUEST_V2\t" + PhaseTuple.Replace(HostInstance, "00112233445566778899aabbccddeeff"),
-            "RALDANIA_REQUEST_V1\t" + PhaseTuple })
+            "RALDANIA_REQUEST_V1\t" + PhaseTuple,
+            "RALDANIA_REQUEST_V2\t" + PhaseTuple })
         {
             NativeFailure e = Assert.Throws<NativeFailure>(
                 () => PhaseEnvelope.Read(Encoding.ASCII.GetBytes(header + "\n{}"), configuration));
             Assert.Equal(70, e.ExitCode);
         }
+        RuntimeProfileChild.Generation = null;
     }
 
     private static void CheckPhaseRecordsFollowStageOrder()

@@ -60,6 +60,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
           !Guid.TryParseExact(header[2], "D", out guid) ||
           guid.ToString("D") != header[2] ||
           header[6] != configuration.BrokerInstance ||
+          header[4] != RuntimeProfileChild.Generation ||
           !IsLowerHex(header[6], 32)) {
           throw new NativeFailure(70);
       }
@@ -73,9 +74,6 @@ internal static partial class RaldaniaWindowsBrokerNative {
       if (header[5] != "recall" && header[5] != "capture" &&
           header[5] != "turn_prompt" && header[5] != "hello" &&
           header[5] != "status" && header[5] != "shutdown") {
-        throw new NativeFailure(70);
-      }
-      if (header[4] != RuntimeProfileChild.Generation) {
         throw new NativeFailure(70);
       }
       return new PhaseEnvelope {
