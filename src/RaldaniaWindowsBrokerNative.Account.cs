@@ -461,8 +461,8 @@ internal static partial class RaldaniaWindowsBrokerNative
 
     /// <summary>
     /// In an account worker, admits one managed request under the parent's grant: the adoption is
-    /// captured and checked under AccountGate, and the lease keeps the grant from being released
-    /// until EndAccountRequest runs after the reply.
+    /// captured and checked under AccountGate, and the lease refuses a release of the grant until
+    /// EndAccountRequest runs just before the reply, which is what the parent releases after.
     /// </summary>
     private static void AdmitAccountRequest()
     {

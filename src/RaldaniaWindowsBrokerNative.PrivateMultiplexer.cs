@@ -63,7 +63,9 @@ internal static partial class RaldaniaWindowsBrokerNative
                 if (!Monitor.TryEnter(_writeLock, RemainingMilliseconds(deadline, 67))) throw new NativeFailure(67);
                 try
                 {
-                    WriteFrame(_pipe, frame, deadline);
+                    // The channel's own write limit, not the exchange's: a request arriving with
+                    // little time left must not cut the shared pipe mid-frame.
+                    WriteFrame(_pipe, frame, DeadlineAfter(StartupHandshakeTimeoutMilliseconds));
                     sent = true;
                 }
                 catch

@@ -77,7 +77,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         throw new NativeFailure(70);
       }
       return new PhaseEnvelope {
-        Tuple = string.Join("\t", header, 1, 7), RequestId = header[1],
+        Tuple = string.Join("\t", header, 1, 7), RequestId = header[2],
         Operation = header[5], Instance = header[6], Deadline = arrivalTick
       };
     }

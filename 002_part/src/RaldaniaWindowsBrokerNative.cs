@@ -287,6 +287,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         // open until release.
                         if (released)
                         {
+                            EndAccountRequest();
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
@@ -323,6 +324,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         }
                         catch
                         {
+                            EndAccountRequest();
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
@@ -388,6 +390,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         {
                             throw new NativeFailure(67);
                         }
+                        EndAccountRequest();
                         // Each reply type is chosen from its request type. Anything that is not
                         // state, witness-read or preflight falls to WitnessWriteOutcome, which is
                         // correct only because unknown types were rejected above.
