@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text.RegularExpressions;
 
 internal static partial class RaldaniaWindowsBrokerNative
 {
@@ -19,34 +18,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         string runtimeRoot = Path.Combine(catalog, version);
         if (Directory.Exists(runtimeRoot) || File.Exists(runtimeRoot))
             throw new IOException("incomplete_acquisition");
-        string stage;
-        if (envelope.ContainsKey("stage"))
-        {
-            stage = RuntimeString(envelope, "stage");
-        }
-        else
-        {
-            string sourceRoot = RuntimeCanonicalHome(RuntimeString(envelope, "source_root"));
-            RuntimeVerify(sourceRoot, payload);
-            stage = Path.Combine(catalog, version + ".staging-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(stage);
-            foreach (var row in RuntimeFiles(payload))
-            {
-                string relative = RuntimeString(row, "path").Replace('/', Path.DirectorySeparatorChar);
-                string destination = Path.Combine(stage, relative);
-                Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                RuntimeOrdinary(Path.GetDirectoryName(destination), true, false);
-                File.Copy(Path.Combine(sourceRoot, relative), destination, false);
-            }
-        }
-        stage = RuntimeCanonicalHome(stage);
-        string stagePrefix = version + ".staging-";
-        if (Path.GetDirectoryName(stage) != catalog ||
-            !Path.GetFileName(stage).StartsWith(stagePrefix, StringComparison.Ordinal) ||
-            !Regex.IsMatch(Path.GetFileName(stage).Substring(stagePrefix.Length), "^[a-f0-9]{32}$"))
-            throw new IOException("runtime_stage");
-        RuntimeVerify(stage, payload);
-        return stage;
+        return RuntimeBuildStage(envelope, payload, catalog, version);
     }
 
     private static void RuntimeCommitUpgrade(

@@ -192,47 +192,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 acquisition = true;
                                 throw new IOException("incomplete_acquisition");
                             }
-                            string stage;
-                            if (envelope.ContainsKey("stage"))
-                            {
-                                stage = RuntimeString(envelope, "stage");
-                            }
-                            else
-                            {
-                                string sourceRoot = RuntimeCanonicalHome(RuntimeString(envelope, "source_root"));
-                                RuntimeVerify(sourceRoot, payload);
-                                // Stage names are version + ".staging-" + 32 lower-case hex digits
-                                // (Guid "N" format). This is the same shape the check below
-                                // demands of a caller-supplied stage.
-                                stage = Path.Combine(catalog, version + ".staging-" + Guid.NewGuid().ToString("N"));
-                                Directory.CreateDirectory(stage);
-                                foreach (var row in RuntimeFiles(payload))
-                                {
-                                    string relative = RuntimeString(row, "path").Replace('/', Path.DirectorySeparatorChar);
-                                    string destination = Path.Combine(stage, relative);
-                                    Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                                    // The directory is newly-created in the
-                                    // stage preflight; its file is likewise
-                                    // absent and may not be a fast reparse link.
-                                    RuntimeOrdinary(Path.GetDirectoryName(destination), true, false);
-                                    File.Copy(Path.Combine(sourceRoot, relative), destination, false);
-                                }
-                            }
-                            // Both a copied stage and a caller-supplied stage are canonicalized
-                            // before the shape check, so the check sees the resolved location.
-                            stage = RuntimeCanonicalHome(stage);
-                            string stagePrefix = version + ".staging-";
-                            // The stage must sit directly in the runtime catalog, be named for
-                            // this version, and end in a 32-hex suffix. The later Directory.Move
-                            // is then confined to a sibling inside the catalog.
-                            if (Path.GetDirectoryName(stage) != catalog ||
-                                !Path.GetFileName(stage).StartsWith(stagePrefix, StringComparison.Ordinal) ||
-                                !Regex.IsMatch(Path.GetFileName(stage).Substring(stagePrefix.Length), "^[a-f0-9]{32}$"))
-                                throw new IOException("runtime_stage");
-                            // The stage is verified again after canonicalization, even when it was
-                            // just copied from a verified source. What gets renamed is exactly
-                            // what matched the payload.
-                            RuntimeVerify(stage, payload);
+                            string stage = RuntimeBuildStage(envelope, payload, catalog, version);
                             var identity = ReadCurrentIdentity();
                             RequireOrdinaryIdentity(identity, 65);
                             // Every durable publication mutation and its
@@ -384,6 +344,53 @@ internal static partial class RaldaniaWindowsBrokerNative
         }
         finally { Clear(responseBytes); }
         return 0;
+    }
+
+    private static string RuntimeBuildStage(
+        Dictionary<string, object> envelope, Dictionary<string, object> payload, string catalog, string version)
+    {
+        string stage;
+        if (envelope.ContainsKey("stage"))
+        {
+            stage = RuntimeString(envelope, "stage");
+        }
+        else
+        {
+            string sourceRoot = RuntimeCanonicalHome(RuntimeString(envelope, "source_root"));
+            RuntimeVerify(sourceRoot, payload);
+            // Stage names are version + ".staging-" + 32 lower-case hex digits
+            // (Guid "N" format). This is the same shape the check below
+            // demands of a caller-supplied stage.
+            stage = Path.Combine(catalog, version + ".staging-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(stage);
+            foreach (var row in RuntimeFiles(payload))
+            {
+                string relative = RuntimeString(row, "path").Replace('/', Path.DirectorySeparatorChar);
+                string destination = Path.Combine(stage, relative);
+                Directory.CreateDirectory(Path.GetDirectoryName(destination));
+                // The directory is newly-created in the
+                // stage preflight; its file is likewise
+                // absent and may not be a fast reparse link.
+                RuntimeOrdinary(Path.GetDirectoryName(destination), true, false);
+                File.Copy(Path.Combine(sourceRoot, relative), destination, false);
+            }
+        }
+        // Both a copied stage and a caller-supplied stage are canonicalized
+        // before the shape check, so the check sees the resolved location.
+        stage = RuntimeCanonicalHome(stage);
+        string stagePrefix = version + ".staging-";
+        // The stage must sit directly in the runtime catalog, be named for
+        // this version, and end in a 32-hex suffix. The later Directory.Move
+        // is then confined to a sibling inside the catalog.
+        if (Path.GetDirectoryName(stage) != catalog ||
+            !Path.GetFileName(stage).StartsWith(stagePrefix, StringComparison.Ordinal) ||
+            !Regex.IsMatch(Path.GetFileName(stage).Substring(stagePrefix.Length), "^[a-f0-9]{32}$"))
+            throw new IOException("runtime_stage");
+        // The stage is verified again after canonicalization, even when it was
+        // just copied from a verified source. What gets renamed is exactly
+        // what matched the payload.
+        RuntimeVerify(stage, payload);
+        return stage;
     }
 
     private static void RequireVerifierInstallation(TerminationEndpoint endpoint)
