@@ -271,6 +271,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                             printedRelease = true;
                             authority.Dispose();
                             authority = null;
+                            EndAccountRequest();
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
