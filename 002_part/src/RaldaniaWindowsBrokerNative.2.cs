@@ -77,6 +77,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         ulong phaseStart = PhaseTicks();
         if (phaseStart >= phase.Deadline) {
           response = phase.RefuseArrival();
+          WriteFrame(publicPipe, response, exchangeDeadline);
           return;
         } else {
           // The exchange deadline becomes the earlier of the host timeout and the time left in the

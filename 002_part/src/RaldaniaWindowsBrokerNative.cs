@@ -758,6 +758,10 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             suffix.Insert(0, Path.GetFileName(anchor));
             anchor = Path.GetDirectoryName(anchor);
+            if (anchor == null)
+            {
+                throw new IOException("runtime_home_unavailable");
+            }
         }
         // The ancestor is opened with no access and full sharing, only to read its final name. The
         // backup-semantics flag is what lets CreateFile open a directory.
@@ -1030,7 +1034,15 @@ internal static partial class RaldaniaWindowsBrokerNative
             stream.Write(bytes, 0, bytes.Length);
             stream.Flush(true);
         }
-        File.Move(temporary, file);
+        try
+        {
+            File.Move(temporary, file);
+        }
+        catch
+        {
+            File.Delete(temporary);
+            throw;
+        }
     }
 
     private static RuntimeSerialization RuntimeControllerSerialization(
