@@ -432,8 +432,8 @@ internal static partial class RaldaniaWindowsBrokerNative {
       CheckDeadline(deadline);
     }
     internal void Created() {
-      // After this the child owns the holds, so Dispose no longer closes the pins; only the work
-      // marker is closed here.
+      // After this the child holds its own duplicates of the pins; only the work marker is closed
+      // here, the rest at Dispose.
       transferred = true;
       owner.Release();
       ReleaseController();
@@ -525,7 +525,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         }
         startupAck = IntPtr.Zero;
       }
-      // Once handed off, only the ack pipe and work marker are this object's to close.
+      // Once handed off, the child holds its own duplicates; this object's pins still close here.
       if (transferred) {
         if (work != IntPtr.Zero) {
           if (!CloseHandle(work)) {
@@ -534,7 +534,6 @@ internal static partial class RaldaniaWindowsBrokerNative {
           pins.Remove(work);
           work = IntPtr.Zero;
         }
-        return;
       }
       for (int index = pins.Count - 1; index >= 0; index--) {
         if (!CloseHandle(pins[index])) {
