@@ -91,7 +91,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         }
     }
 
-    // The repeat shipped in 002_part, kept as shipped; the program calls the copy in 001_part.
+    // A second copy of RuntimeProfileChild, kept as shipped; the program calls RuntimeProfileChild.
     internal static class RuntimeProfileChildRepeat {
         /// <summary>
         /// A frame holds nine 64-bit words (9 × 8 = 72 bytes): magic, opcode, sequence, word 3,

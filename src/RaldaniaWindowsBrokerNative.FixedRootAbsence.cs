@@ -35,7 +35,8 @@ internal static partial class RaldaniaWindowsBrokerNative {
     return 0;
   }
 
-  // The repeat shipped in 002_part, kept as shipped; the program calls the copy in 001_part.
+  // A second copy of the connection, pipe, parser and identity helpers, kept as shipped; the program
+  // calls the copies in the Identity and AdmissionAndPipes files.
   private static class RepeatedHelpers {
 
   private static void HandlePublicConnection(
