@@ -77,7 +77,7 @@ internal sealed class RaldaniaAccountFileBoundary : IDisposable
                 // Share mode 0 makes the open exclusive. Any second instance fails here while this
                 // handle is alive.
                 int status = OpenRelative(journalDirectory, "install.lock",
-                    unchecked((uint)0xC0000000) /*GENERIC_READ|GENERIC_WRITE*/ | DELETE | SYNCHRONIZE, 0,
+                    0xC0000000u /*GENERIC_READ|GENERIC_WRITE*/ | DELETE | SYNCHRONIZE, 0,
                     FILE_CREATE, FILE_NON_DIRECTORY_FILE, out lockHandle);
                 // If the name already exists, the file is a leftover that nobody holds, so it is
                 // reopened. If someone does hold it, the share-0 open still fails with a negative
@@ -85,7 +85,7 @@ internal sealed class RaldaniaAccountFileBoundary : IDisposable
                 if (status == unchecked((int)0xC0000035)) // STATUS_OBJECT_NAME_COLLISION
                 {
                     status = OpenRelative(journalDirectory, "install.lock",
-                        unchecked((uint)0xC0000000) | DELETE | SYNCHRONIZE, 0,
+                        0xC0000000u | DELETE | SYNCHRONIZE, 0,
                         FILE_OPEN, FILE_NON_DIRECTORY_FILE, out lockHandle);
                 }
                 if (status < 0)
@@ -171,16 +171,16 @@ internal sealed class RaldaniaAccountFileBoundary : IDisposable
         // UNICODE_STRING lengths count bytes, not characters. The length cap of 32766 characters
         // keeps MaximumLength at 65534, which fits in a ushort.
         UnicodeName unicode = new UnicodeName { Length = (ushort)(name.Length * 2), MaximumLength = (ushort)(name.Length * 2 + 2), Buffer = Marshal.StringToHGlobalUni(name) };
-        IntPtr nameHandle = IntPtr.Zero;
+        IntPtr namePointer = IntPtr.Zero;
         try
         {
-            nameHandle = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
-            Marshal.StructureToPtr(unicode, nameHandle, false);
+            namePointer = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(UnicodeName)));
+            Marshal.StructureToPtr(unicode, namePointer, false);
             ObjectAttributes attributes = new ObjectAttributes
             {
                 Length = (uint)Marshal.SizeOf(typeof(ObjectAttributes)),
                 RootDirectory = parent,
-                ObjectName = nameHandle,
+                ObjectName = namePointer,
                 Attributes = OBJ_CASE_INSENSITIVE | OBJ_DONT_REPARSE
             };
             // Only the returned NTSTATUS is used. A negative value means failure.
@@ -190,7 +190,7 @@ internal sealed class RaldaniaAccountFileBoundary : IDisposable
         }
         finally
         {
-            if (nameHandle != IntPtr.Zero) Marshal.FreeHGlobal(nameHandle);
+            if (namePointer != IntPtr.Zero) Marshal.FreeHGlobal(namePointer);
             Marshal.FreeHGlobal(unicode.Buffer);
         }
     }

@@ -42,7 +42,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         // CloseAccountTransfers, never with a local CloseHandle.
         List<IntPtr> accountTransferHandles = new List<IntPtr>();
         bool printedPeer = false;
-        bool printedRelease = false;
+        bool transfersClosed = false;
         // Once the state hello has been sent, the parent may already rely on the duplicated locks.
         // From then on, failures rethrow instead of refusing, and the transfers and parent handle
         // are left in place.
@@ -50,7 +50,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         RaldaniaAccountFileBoundary authority = null;
         NamedPipeServerStream pipe = null;
         byte[] authenticityKey = null;
-        string privateAuthenticators = null;
+        string sessionNonce = null;
         try
         {
             // One deadline covers the whole startup handshake: identity line, peer line,
@@ -80,7 +80,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             }
             // The nonce names the private pipe and also binds every framed message. The 32-byte
             // key authenticates those frames. Both reach the parent only over standard output.
-            privateAuthenticators = NewAccountNonce();
+            sessionNonce = NewAccountNonce();
             authenticityKey = new byte[32];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create())
             {
@@ -89,7 +89,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             // The pipe is restricted to the wrapper identity and allows a single instance, so a
             // second client cannot take the slot.
             pipe = CreateOwnedPipe(
-                "raldania-account-private-v1-" + privateAuthenticators,
+                "raldania-account-private-v1-" + sessionNonce,
                 wrapperIdentity,
                 StartupHandshakeTimeoutMilliseconds,
                 1,
@@ -107,7 +107,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             WriteAsciiLine(
                 console,
                 (managedSession ? "RALDANIA_ACCOUNT_PEER_V3\t" : "RALDANIA_ACCOUNT_PEER_V2\t")
-                    + privateAuthenticators + "\t"
+                    + sessionNonce + "\t"
                     + BitConverter.ToString(authenticityKey)
                         .Replace("-", "").ToLowerInvariant(),
                 deadlineTicks
@@ -128,7 +128,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             if (!FixedEquals(begin, (managedSession
                     ? "RALDANIA_ACCOUNT_BEGIN_V3\t"
                     : "RALDANIA_ACCOUNT_BEGIN_V2\t")
-                + privateAuthenticators + "\t"
+                + sessionNonce + "\t"
                 + (externalLockHeld ? "external" : "native")))
             {
                 throw new NativeFailure(67);
@@ -218,7 +218,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                     AccountRpcWrite(
                         pipe,
                         authenticityKey,
-                        privateAuthenticators,
+                        sessionNonce,
                         0,
                         (uint)AccountRpcMessageTypes.RoleDigest,
                         stateHello,
@@ -239,7 +239,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                     byte[] request = AccountRpcRead(
                         pipe,
                         authenticityKey,
-                        privateAuthenticators,
+                        sessionNonce,
                         sequence,
                         out requestType,
                         false
@@ -268,14 +268,14 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 currentParent,
                                 accountTransferHandles
                             );
-                            printedRelease = true;
+                            transfersClosed = true;
                             authority.Dispose();
                             authority = null;
                             EndAccountRequest();
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
-                                privateAuthenticators,
+                                sessionNonce,
                                 sequence,
                                 (uint)AccountRpcMessageTypes.ReleaseDone,
                                 new byte[0],
@@ -292,7 +292,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
-                                privateAuthenticators,
+                                sessionNonce,
                                 sequence,
                                 (uint)AccountRpcMessageTypes.OperationError,
                                 new byte[0],
@@ -329,7 +329,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                             AccountRpcWrite(
                                 pipe,
                                 authenticityKey,
-                                privateAuthenticators,
+                                sessionNonce,
                                 sequence,
                                 (uint)AccountRpcMessageTypes.OperationError,
                                 new byte[0],
@@ -369,21 +369,21 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 request,
                                 false
                             ))
-                            using (MemoryStream preflightDiscard = new MemoryStream())
+                            using (MemoryStream preflightOutput = new MemoryStream())
                             {
                                 try
                                 {
                                     ExecuteCredential(
                                         preflightInput,
-                                        preflightDiscard,
+                                        preflightOutput,
                                         currentParent,
                                         true
                                     );
-                                    response = preflightDiscard.ToArray();
+                                    response = preflightOutput.ToArray();
                                 }
                                 finally
                                 {
-                                    Clear(preflightDiscard.GetBuffer());
+                                    Clear(preflightOutput.GetBuffer());
                                 }
                             }
                         }
@@ -398,7 +398,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         AccountRpcWrite(
                             pipe,
                             authenticityKey,
-                            privateAuthenticators,
+                            sessionNonce,
                             sequence,
                             (uint)((requestType
                                     == (uint)AccountRpcMessageTypes.StateRequest
@@ -430,7 +430,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             // a single plain release line and answers RELEASED at sequence 1.
             string stateLine = AccountResponseLine(
                 authenticityKey,
-                privateAuthenticators,
+                sessionNonce,
                 0,
                 "STATE",
                 RuntimeJson(new Dictionary<string, object> {
@@ -483,14 +483,14 @@ internal static partial class RaldaniaWindowsBrokerNative
                 throw new NativeFailure(67);
             }
             CloseAccountTransfers(currentParent, accountTransferHandles);
-            printedRelease = true;
+            transfersClosed = true;
             authority.Dispose();
             authority = null;
             WriteAsciiLine(
                 pipe,
                 AccountResponseLine(
                     authenticityKey,
-                    privateAuthenticators,
+                    sessionNonce,
                     1,
                     "RELEASED",
                     ""
@@ -522,7 +522,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                     AccountRpcWrite(
                         pipe,
                         authenticityKey,
-                        privateAuthenticators,
+                        sessionNonce,
                         0,
                         (uint)AccountRpcMessageTypes.Refused,
                         new byte[0],
@@ -535,7 +535,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         pipe,
                         AccountResponseLine(
                             authenticityKey,
-                            privateAuthenticators,
+                            sessionNonce,
                             0,
                             "REFUSED",
                             ""
@@ -561,7 +561,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             // The parent's copies are removed unless they were already released or ownership was
             // committed to the parent.
-            if (!printedRelease && !installationCommitted)
+            if (!transfersClosed && !installationCommitted)
             {
                 CloseAccountTransfers(currentParent, accountTransferHandles);
             }

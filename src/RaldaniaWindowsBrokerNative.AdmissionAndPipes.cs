@@ -137,11 +137,11 @@ internal static partial class RaldaniaWindowsBrokerNative
                             if (!File.Exists(catalogSlot) || !File.Exists(admission))
                                 throw new IOException("incomplete_acquisition");
                             var existing = RuntimeExisting(catalogHome, catalog, admission, catalogSlot);
-                            var operation = envelope.ContainsKey("operation") &&
+                            var isUpgrade = envelope.ContainsKey("operation") &&
                                 RuntimeString(envelope, "operation") == "upgrade";
-                            if (envelope.ContainsKey("operation") && !operation)
+                            if (envelope.ContainsKey("operation") && !isUpgrade)
                                 throw new IOException("runtime_operation_refused");
-                            var stage = operation
+                            var stage = isUpgrade
                                 ? RuntimeStageUpgrade(envelope, payload, catalog, existing) : null;
                             using (var controller = RuntimeControllerSerialization(
                                 catalogHome, remainingWait, locked && abandoned))
@@ -160,7 +160,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 // RuntimeCommitUpgrade raises the flag again through the ref
                                 // argument once it starts mutating.
                                 acquisition = false;
-                                if (operation && stage != null)
+                                if (isUpgrade && stage != null)
                                 {
                                     var observed = RuntimeExisting(catalogHome, catalog, admission, catalogSlot);
                                     // The installation is read again under the controller and
@@ -256,9 +256,9 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 // Both files are read back and compared by JSON text against the
                                 // payload. COMMITTED is only written once the disk content is
                                 // known to match.
-                                var generationObservation = RuntimeReadRecord(admission);
+                                var observedAdmission = RuntimeReadRecord(admission);
                                 var observedPointer = RuntimeReadRecord(catalogSlot);
-                                if (RuntimeJson(generationObservation["payload"]) != RuntimeJson(payload) ||
+                                if (RuntimeJson(observedAdmission["payload"]) != RuntimeJson(payload) ||
                                     RuntimeJson(observedPointer) != RuntimeJson(RuntimePointer(payload)))
                                     throw new IOException("runtime_publication_readback");
                                 // The state moves to COMMITTED only after a successful readback. A
@@ -553,8 +553,8 @@ internal static partial class RaldaniaWindowsBrokerNative
         byte[] request = null, response = null;
         try
         {
-            string deadlined;
-            string expectedPrefix;
+            string greeting;
+            string expectedV1Greeting;
             bool phaseVersion;
             ulong now;
             // The header, acknowledgement, and payload exchange share one
@@ -562,14 +562,14 @@ internal static partial class RaldaniaWindowsBrokerNative
             try {
                 long exchangeDeadline = DeadlineAfter(configuration.TimeoutMilliseconds);
                 // Old clients greet with exact V1; phase-aware clients with exact V2.
-                deadlined = ReadAsciiLine(publicPipe, MaximumControlLineBytes, exchangeDeadline);
-                expectedPrefix = "RALDANIA_NATIVE_PUBLIC_V1\t" +
+                greeting = ReadAsciiLine(publicPipe, MaximumControlLineBytes, exchangeDeadline);
+                expectedV1Greeting = "RALDANIA_NATIVE_PUBLIC_V1\t" +
                     configuration.BrokerBinding + "\t" + configuration.BrokerInstance;
                 // V1 and V2 greetings are each matched whole, including binding and instance. A
                 // prefix or a mismatched instance exits with code 66.
-                phaseVersion = FixedEquals(deadlined, "RALDANIA_NATIVE_PUBLIC_V2\t" +
+                phaseVersion = FixedEquals(greeting, "RALDANIA_NATIVE_PUBLIC_V2\t" +
                     configuration.BrokerBinding + "\t" + configuration.BrokerInstance);
-                if (!phaseVersion && !FixedEquals(deadlined, expectedPrefix))
+                if (!phaseVersion && !FixedEquals(greeting, expectedV1Greeting))
                     throw new NativeFailure(66);
                 // The client token is verified after the greeting but before any acknowledgement
                 // or payload is exchanged.
@@ -701,11 +701,11 @@ internal static partial class RaldaniaWindowsBrokerNative
     // and the pipe's client session.
     private static void VerifyConnectedPublicClient(IntPtr pipeHandle, TokenIdentity ownerIdentity)
     {
-        uint creatorProcessId, endpointSessionId;
+        uint clientProcessId, clientSessionId;
         // A client PID of zero is rejected along with failed queries.
-        if (!GetNamedPipeClientProcessId(pipeHandle, out creatorProcessId) ||
-            creatorProcessId < 1 ||
-            !GetNamedPipeClientSessionId(pipeHandle, out endpointSessionId))
+        if (!GetNamedPipeClientProcessId(pipeHandle, out clientProcessId) ||
+            clientProcessId < 1 ||
+            !GetNamedPipeClientSessionId(pipeHandle, out clientSessionId))
             throw new NativeFailure(66);
         // From here the thread runs under the client's token until RevertToSelf in the finally
         // block.
@@ -716,12 +716,12 @@ internal static partial class RaldaniaWindowsBrokerNative
             // TOKEN_QUERY
             if (!OpenThreadToken(GetCurrentThread(), 8u, true, out impersonation))
                 throw new NativeFailure(66);
-            TokenIdentity endpoint = ReadTokenIdentity(impersonation);
+            TokenIdentity clientIdentity = ReadTokenIdentity(impersonation);
             // Exact owner SID proof. Authentication/session must agree too.
-            RequireSameIdentity(ownerIdentity, endpoint, 66);
+            RequireSameIdentity(ownerIdentity, clientIdentity, 66);
             // The server-side pipe must agree that this impersonated token is the
             // same session, independent of the native SID comparison.
-            if (endpointSessionId != endpoint.SessionId) throw new NativeFailure(66);
+            if (clientSessionId != clientIdentity.SessionId) throw new NativeFailure(66);
         }
         finally
         {

@@ -628,14 +628,14 @@ internal static partial class RaldaniaWindowsBrokerNative {
   }
 
   private static bool IsPublicPipeLeaf(string value) {
-    // The prefix is 16 characters, so a valid leaf is exactly 64 characters. Uppercase hex is
+    // The prefix is 19 characters, so a valid leaf is exactly 67 characters. Uppercase hex is
     // rejected.
     return value != null && value.StartsWith("raldania-memory-v1-", StringComparison.Ordinal)
         && IsLowerHex(value.Substring("raldania-memory-v1-".Length), 48);
   }
 
   private static bool IsPrivatePipeLeaf(string value) {
-    // The prefix is 24 characters, so a valid leaf is exactly 72 characters.
+    // The prefix is 27 characters, so a valid leaf is exactly 75 characters.
     return value != null
         && value.StartsWith("raldania-memory-private-v1-", StringComparison.Ordinal)
         && IsLowerHex(value.Substring("raldania-memory-private-v1-".Length), 48);

@@ -28,21 +28,21 @@ internal static partial class RaldaniaWindowsBrokerNative
     {
         string name = args.Length > 0 ? args[0] : "";
         int parent = 0;
-        bool pid = args.Length > 1
+        bool hasParent = args.Length > 1
             && int.TryParse(args[1], NumberStyles.None, CultureInfo.InvariantCulture, out parent)
             && parent > 0;
         bool lockMode = args.Length > 2 && (args[2] == "native" || args[2] == "external");
         switch (name)
         {
             case "admit-runtime":
-                if (pid && args.Length == 2) return () => RunRuntimeAdmission(parent);
+                if (hasParent && args.Length == 2) return () => RunRuntimeAdmission(parent);
                 break;
             case "account-state":
-                if (pid && lockMode && (args.Length == 3 || (args.Length == 4 && args[3] == "managed")))
+                if (hasParent && lockMode && (args.Length == 3 || (args.Length == 4 && args[3] == "managed")))
                     return () => RunAccountState(parent, args[2] == "external", args.Length == 4);
                 break;
             case "account-worker":
-                if (pid && lockMode && args.Length == 3)
+                if (hasParent && lockMode && args.Length == 3)
                     return () =>
                     {
                         RuntimeProfileChild.Initialize(name);
@@ -54,11 +54,11 @@ internal static partial class RaldaniaWindowsBrokerNative
                 if (args.Length == 1) return RunAssertFixedRootAbsent;
                 break;
             case "identity":
-                if (pid && args.Length == 2) return () => RunIdentity(parent);
+                if (hasParent && args.Length == 2) return () => RunIdentity(parent);
                 break;
             case "host":
             case "start-broker":
-                if (pid && args.Length == 2)
+                if (hasParent && args.Length == 2)
                     return () =>
                     {
                         RuntimeProfileChild.Initialize(name);

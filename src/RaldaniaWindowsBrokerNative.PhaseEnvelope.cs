@@ -23,12 +23,12 @@ internal static partial class RaldaniaWindowsBrokerNative {
     /// Accepts only canonical decimal: no sign, spaces or leading zeros, since the value must
     /// round-trip to the same text, and zero only when allowed.
     /// </summary>
-    private static ulong Number(string value, bool zero = false) {
+    private static ulong Number(string value, bool allowZero = false) {
       ulong result;
       if (string.IsNullOrEmpty(value) || value.Length > 20 ||
           !ulong.TryParse(value, NumberStyles.None,
               CultureInfo.InvariantCulture, out result) ||
-          (!zero && result == 0) ||
+          (!allowZero && result == 0) ||
           result.ToString(CultureInfo.InvariantCulture) != value) {
         throw new NativeFailure(70);
       }

@@ -13,7 +13,7 @@ internal static partial class RaldaniaWindowsBrokerNative
     {
         internal static readonly object AccountGate = new object();
         internal static readonly List<IntPtr> References = new List<IntPtr>();
-        [StructLayout(LayoutKind.Sequential)] private struct Info { internal uint attributes; internal uint c0; internal uint c1; internal uint a0; internal uint a1; internal uint w0; internal uint w1; internal uint volume; internal uint sizeHigh; internal uint sizeLow; internal uint links; internal uint idHigh; internal uint idLow; }
+        [StructLayout(LayoutKind.Sequential)] private struct Info { internal uint attributes; internal uint creationLow; internal uint creationHigh; internal uint accessLow; internal uint accessHigh; internal uint writeLow; internal uint writeHigh; internal uint volume; internal uint sizeHigh; internal uint sizeLow; internal uint links; internal uint idHigh; internal uint idLow; }
 
         internal static void StartAccountControl()
         {
@@ -61,7 +61,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                                 else if (value[1] == 4)
                                 {
                                     // A release is refused unless it names the current adoption,
-                                    // no lease is active, and the revocation event has not yet
+                                    // no lease is active, and the revocation event has already
                                     // been signalled.
                                     if (adoption == 0 || value[2] != adoption || AccountLease || WaitForSingleObject(revocation, 0) != 0)
                                     {
@@ -165,7 +165,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             // The parent must run as the same user from the runtime's own node.exe, compared by
             // image path hash.
             if (parentProof.Identity.UserSidHash != identity.UserSidHash || parentProof.ImagePathHash != Sha256Hex(parentImage)) throw new IOException("profile_child_parent");
-            IntPtr owner = Handle(value, "s"), marker = Handle(value, "l");
+            IntPtr owner = Handle(value, "s"), lifetimeMarker = Handle(value, "l");
             IntPtr workMarker = IdleAccount || ResidentHost ? IntPtr.Zero : Handle(value, "r");
             using (RuntimeSerialization lifetime = RuntimeSerialization.OpenExisting(Home, parsedDeadline))
             {
@@ -183,7 +183,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                 Dictionary<string,object> admitted = admission["payload"] as Dictionary<string, object>;
                 if (admitted == null || RuntimeString(admitted, "digest") != RuntimeString(value, "payload_digest") || RuntimeString(admission, "owner_sid_hash") != identity.UserSidHash || RuntimeString(admission, "installation_root") != Home) throw new IOException("profile_child_selection");
                 HashSet<string> paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                bool ownerMarker = false, workerMarker = false; int guardCount = 0;
+                bool lifetimeFound = false, workFound = false; int guardCount = 0;
                 foreach (object rawGuard in (System.Collections.IEnumerable)value["guards"])
                 {
                     // At most 4096 guards are accepted.
@@ -194,21 +194,21 @@ internal static partial class RaldaniaWindowsBrokerNative
                     // recorded path, which is unique, and whose volume serial and 64-bit file id
                     // match the record; a file (not a directory) must have exactly one link.
                     if (!FileInfo(handle, out info) || (info.attributes & 0x400) != 0 || ((info.attributes & 0x10) == 0 && info.links != 1) || finalLength == 0 || finalLength >= final.Capacity || !string.Equals(final.ToString().Replace("\\\\?\\", ""), guardPath, StringComparison.OrdinalIgnoreCase) || !paths.Add(guardPath) || Convert.ToUInt32(guard["volume"]) != info.volume || RuntimeString(guard, "file_id") != (((ulong)info.idHigh << 32) | info.idLow).ToString(CultureInfo.InvariantCulture)) throw new IOException("profile_child_guard");
-                    if (handle == marker || handle == workMarker)
+                    if (handle == lifetimeMarker || handle == workMarker)
                     {
-                        string kind = handle == marker ? "lifetime" : "work";
+                        string kind = handle == lifetimeMarker ? "lifetime" : "work";
                         string identityText = info.volume.ToString("x8") + ":" + info.idHigh.ToString("x8") + info.idLow.ToString("x8");
                         // Marker files must be empty regular files at state\runtime\<kind>.v1, and
                         // their volume:idHigh idLow hex identity must equal the one the servicing
                         // record holds for that kind.
                         if ((info.attributes & 0x410) != 0 || info.sizeHigh != 0 || info.sizeLow != 0 || identityText != RuntimeString(servicing, kind + "_identity") || !string.Equals(guardPath, Path.Combine(Home, "state", "runtime", kind + ".v1"), StringComparison.OrdinalIgnoreCase)) throw new IOException("profile_child_marker");
-                        if (handle == marker) ownerMarker = true; else workerMarker = true;
+                        if (handle == lifetimeMarker) lifetimeFound = true; else workFound = true;
                     }
                     References.Add(handle);
                 }
                 // The lifetime marker is always required and the work marker is required for work
                 // children, and the two must be different handles.
-                if (!ownerMarker || ((!IdleAccount && !ResidentHost) && !workerMarker) || marker == workMarker) throw new IOException("profile_child_markers");
+                if (!lifetimeFound || ((!IdleAccount && !ResidentHost) && !workFound) || lifetimeMarker == workMarker) throw new IOException("profile_child_markers");
                 foreach (Dictionary<string,object> file in RuntimeFiles(admitted))
                 {
                     string current = Path.Combine(root, RuntimeString(file, "path").Replace('/', Path.DirectorySeparatorChar));
@@ -295,7 +295,6 @@ internal static partial class RaldaniaWindowsBrokerNative
         private readonly bool setupJob; private readonly bool residentRole;
         private readonly string accountPurpose;
         private Dictionary<string,object> servicing, payload; private IntPtr lifetime, work, startupAck;
-        private static Comparison<string> v;
 
         internal static void CheckDeadline(ulong value) { if (RuntimeSerialization.GetTickCount64() >= value) throw new IOException("runtime_startup_timeout"); }
 
@@ -323,7 +322,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             // Opens with backup semantics for directories and without following reparse points;
             // the handle stays in pins so the object cannot be replaced while it is held.
-            IntPtr value = CreateFile(path, unchecked((uint)0x80020000), directory ? 3U : 1U, IntPtr.Zero, 3, directory ? 0x02200000U : 0x00200000U, IntPtr.Zero);
+            IntPtr value = CreateFile(path, 0x80020000u, directory ? 3U : 1U, IntPtr.Zero, 3, directory ? 0x02200000U : 0x00200000U, IntPtr.Zero);
             if (value == InvalidHandleValue) throw new IOException("runtime_custody_open");
             pins.Add(value); NonInherited(value);
             Info info; StringBuilder final = new StringBuilder(32768);

@@ -24,7 +24,7 @@ internal static class RaldaniaStartupTrace {
 
   [DllImport("kernel32.dll")]
   private static extern bool GetProcessTimes(
-      IntPtr p,
+      IntPtr process,
       out long creation,
       out long exit,
       out long kernel,
@@ -330,26 +330,26 @@ internal static partial class RaldaniaWindowsBrokerNative {
             CultureInfo.InvariantCulture);
         mappedGuards.Add(mappedGuard);
       }
-      IntPtr selectedFile;
+      IntPtr ownerDuplicate;
       if (!DuplicateHandle(GetCurrentProcess(), owner.NativeHandle,
-              GetCurrentProcess(), out selectedFile, 0, true, 2)) {
+              GetCurrentProcess(), out ownerDuplicate, 0, true, 2)) {
         throw new IOException("runtime_custody_duplicate");
       }
-      inherited.Add(selectedFile);
-      IntPtr pseudo;
+      inherited.Add(ownerDuplicate);
+      IntPtr parentProcess;
       if (!DuplicateHandle(GetCurrentProcess(), GetCurrentProcess(),
-              GetCurrentProcess(), out pseudo,
-              1052672, true, 0)) {
+              GetCurrentProcess(), out parentProcess,
+              ProcessSynchronize | ProcessQueryLimitedInformation, true, 0)) {
         throw new IOException("runtime_custody_parent");
       }
-      inherited.Add(pseudo);
+      inherited.Add(parentProcess);
       IntPtr ackWrite;
       SecurityAttributes ackSecurity = new SecurityAttributes {
         Length = Marshal.SizeOf(typeof(SecurityAttributes)),
         InheritHandle = 0
       };
       if (!CreatePipe(out startupAck, out ackWrite, ref ackSecurity,
-              ProcessQueryLimitedInformation)) {
+              4096)) {
         throw new IOException("runtime_startup_ack");
       }
       inherited.Add(ackWrite);
@@ -359,7 +359,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
       if (!Flags(ackWrite, 1, 1)) {
         throw new IOException("runtime_startup_ack");
       }
-      Dictionary<string, object> current = new Dictionary<string, object> {
+      Dictionary<string, object> handoffRecord = new Dictionary<string, object> {
         { "startup_ack", ackWrite.ToInt64().ToString(CultureInfo.InvariantCulture) },
         { "schema_version", setupJob ?
             "raldania.profile-startup-job.v1" : "raldania.profile-startup.v1" },
@@ -368,7 +368,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         { "payload_digest", RuntimeString(payload, "digest") },
         { "generation", RuntimeString(servicing, "generation") },
         { "deadline_tick64", deadline.ToString(CultureInfo.InvariantCulture) },
-        { "s", selectedFile.ToInt64().ToString(CultureInfo.InvariantCulture) },
+        { "s", ownerDuplicate.ToInt64().ToString(CultureInfo.InvariantCulture) },
         { "l",
             mapped[lifetime.ToInt64()].ToInt64().ToString(
               CultureInfo.InvariantCulture) },
@@ -376,25 +376,24 @@ internal static partial class RaldaniaWindowsBrokerNative {
             mapped[work.ToInt64()].ToInt64().ToString(
               CultureInfo.InvariantCulture) },
         { "parent",
-            pseudo.ToInt64().ToString(CultureInfo.InvariantCulture) },
+            parentProcess.ToInt64().ToString(CultureInfo.InvariantCulture) },
         { "parent_pid",
             Process.GetCurrentProcess().Id },
         { "parent_image",
             Process.GetCurrentProcess().MainModule.FileName },
         { "guards", mappedGuards }
       };
-      current.Add("runtime_role", residentRole ? "resident" : "entry");
+      handoffRecord.Add("runtime_role", residentRole ? "resident" : "entry");
       if (setupJob) {
-        current.Add("job_kind", "setup");
-        current.Add("account_purpose", accountPurpose);
+        handoffRecord.Add("job_kind", "setup");
+        handoffRecord.Add("account_purpose", accountPurpose);
       }
-      string json = RuntimeJson(current);
-      byte[] bytes = Encoding.UTF8.GetBytes(json);
+      byte[] bytes = Encoding.UTF8.GetBytes(RuntimeJson(handoffRecord));
       // 262140 plus the 4-byte length prefix fills the 262144-byte mapping exactly.
       if (bytes.Length > 262140) {
         throw new IOException("runtime_custody_size");
       }
-      IntPtr mapping = CreateMapping(new IntPtr(-1), IntPtr.Zero,
+      IntPtr mapping = CreateMapping(InvalidHandleValue, IntPtr.Zero,
           4, 0, 262144, null);
       IntPtr view = IntPtr.Zero;
       if (mapping == IntPtr.Zero) {

@@ -21,12 +21,12 @@ internal static partial class RaldaniaWindowsBrokerNative {
             foreach (string part in parts) if (part.Length != 0) {
                 current = Path.Combine(current, part); chain.Add(current);
             }
-            foreach (string p in chain) {
+            foreach (string directory in chain) {
                 // Each directory from the root down is opened and held open, with read and write
                 // sharing but no delete sharing, so no folder on the path can be renamed or
                 // removed while the lock is held. The flags open the directory itself without
                 // following a reparse point.
-                IntPtr pin = CreateFile(p, 0x00120080u, 3u, IntPtr.Zero, 3u, 0x02200000u, IntPtr.Zero);
+                IntPtr pin = CreateFile(directory, 0x00120080u, 3u, IntPtr.Zero, 3u, 0x02200000u, IntPtr.Zero);
                 if (pin == InvalidHandleValue) throw new IOException("runtime_owner_directory");
                 directoryPins.Add(pin); NonInherited(pin);
                 StringBuilder final = new StringBuilder(32768);
@@ -42,7 +42,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                 // The final path comes back with the \\?\ prefix. It is stripped and trailing
                 // separators dropped before the case-insensitive compare.
                 string finalName = final.ToString().Replace(@"\\?\", "").TrimEnd('\\');
-                if (!String.Equals(finalName, p.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) {
+                if (!String.Equals(finalName, directory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) {
                     throw new IOException("runtime_owner_directory");
                 }
             }
@@ -257,13 +257,13 @@ internal static partial class RaldaniaWindowsBrokerNative {
                     Poison(); throw;
                 }
             }
-            object valueState, valueSchema, valueOwner;
+            object valueState, valueSchema, valueRoot;
             // A record that already says RECOVERY_REQUIRED for this schema and home is rewritten
             // unchanged, so repeated abandonments do not nest previous records.
             if (previous != null && previous.TryGetValue("state", out valueState) &&
                 valueState as string == "RECOVERY_REQUIRED" && previous.TryGetValue("schema_version", out valueSchema) &&
                 valueSchema as string == "raldania.runtime-servicing.v1" &&
-                previous.TryGetValue("installation_root", out valueOwner) && valueOwner as string == home) {
+                previous.TryGetValue("installation_root", out valueRoot) && valueRoot as string == home) {
                 WriteRecord(path, previous); recoveryRecorded = true; return;
             }
             WriteRecord(path, new Dictionary<string, object> {
@@ -288,8 +288,8 @@ internal static partial class RaldaniaWindowsBrokerNative {
                 }
                 // The SafeFileHandle does not own the raw handle; the finally block closes it
                 // exactly once.
-                using (SafeFileHandle owned = new SafeFileHandle(handle, false))
-                using (FileStream stream = new FileStream(owned, FileAccess.Read))
+                using (SafeFileHandle borrowedHandle = new SafeFileHandle(handle, false))
+                using (FileStream stream = new FileStream(borrowedHandle, FileAccess.Read))
                 using (StreamReader reader = new StreamReader(stream, new UTF8Encoding(false, true), false))
                     return RuntimeParse(reader.ReadToEnd());
             }
@@ -407,9 +407,9 @@ internal static partial class RaldaniaWindowsBrokerNative {
                 Dictionary<string, object> selected = RuntimeReadRecord(Path.Combine(Home, "runtime", "current"));
                 Dictionary<string, object> state = RuntimeServicingRead(Home, selected);
                 Dictionary<string, object> admission = RuntimeReadRecord(Path.Combine(Home, "state", "runtime", "admission.json"));
-                Dictionary<string, object> adminPayload = admission["payload"] as Dictionary<string, object>;
+                Dictionary<string, object> admittedPayload = admission["payload"] as Dictionary<string, object>;
                 if (RuntimeString(state, "generation") != Generation || RuntimeString(state, "digest") != selectedDigest ||
-                    adminPayload == null || RuntimeString(adminPayload, "digest") != selectedDigest ||
+                    admittedPayload == null || RuntimeString(admittedPayload, "digest") != selectedDigest ||
                     !String.Equals(selectedRoot, Path.Combine(Home, "runtime", RuntimeString(selected, "version")),
                     StringComparison.OrdinalIgnoreCase)) throw new IOException("profile_child_selection");
                 IntPtr workHandle = CreateFile(Path.Combine(Home, "state", "runtime", "work.v1"), 0x80000000u | 0x00020000u,
@@ -449,7 +449,6 @@ internal static partial class RaldaniaWindowsBrokerNative {
         private static string selectedRoot;
         private static string selectedDigest;
         private static uint selectedWorkVolume;
-        private static ThreadStart t;
         [DllImport("kernel32.dll", EntryPoint = "MapViewOfFile", SetLastError = true)]
         private static extern IntPtr Map(IntPtr mapping, uint access, uint high, uint low, UIntPtr length);
         [DllImport("kernel32.dll", EntryPoint = "UnmapViewOfFile")] private static extern bool Unmap(IntPtr address);

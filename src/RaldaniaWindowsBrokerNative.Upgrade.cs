@@ -57,9 +57,9 @@ internal static partial class RaldaniaWindowsBrokerNative
                 { "admitted_at", DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) }
             });
             controller.WriteSelectionRecord(catalogSlot, RuntimePointer(payload));
-            var generationObservation = RuntimeReadRecord(admission);
+            var observedAdmission = RuntimeReadRecord(admission);
             var observedPointer = RuntimeReadRecord(catalogSlot);
-            if (RuntimeJson(generationObservation["payload"]) != RuntimeJson(payload) ||
+            if (RuntimeJson(observedAdmission["payload"]) != RuntimeJson(payload) ||
                 RuntimeJson(observedPointer) != RuntimeJson(RuntimePointer(payload)))
                 throw new IOException("runtime_publication_readback");
             servicingRecord["state"] = "COMMITTED";
