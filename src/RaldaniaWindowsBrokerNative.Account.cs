@@ -286,7 +286,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             parentId = GetParentProcessId(current.Id);
         }
         // SYNCHRONIZE | PROCESS_QUERY_LIMITED_INFORMATION: enough for the liveness wait.
-        IntPtr parent = OpenProcess(0x00101000u, false, unchecked((uint)parentId));
+        IntPtr parent = OpenProcess(ProcessSynchronize | ProcessQueryLimitedInformation, false, unchecked((uint)parentId));
         if (parent == IntPtr.Zero)
         {
             throw new NativeFailure(65);

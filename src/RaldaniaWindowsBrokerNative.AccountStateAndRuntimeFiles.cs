@@ -179,7 +179,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             // for a process that no longer exists.
             Thread parentWatcher = new Thread(delegate ()
             {
-                if (WaitForSingleObject(currentParent, uint.MaxValue) == 0)
+                if (WaitForSingleObject(currentParent, uint.MaxValue) == WaitObject0)
                 {
                     Environment.Exit(0);
                 }
@@ -770,7 +770,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             0,
             7u,
             IntPtr.Zero,
-            3u,
+            OpenExisting,
             0x02000000u,
             IntPtr.Zero
         );
@@ -877,7 +877,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             Dictionary<string, object> file =
                 item as Dictionary<string, object>;
-            if (file == null || files.Count >= MaximumControlLineBytes)
+            if (file == null || files.Count >= 4096)
             {
                 throw new IOException("runtime_files");
             }

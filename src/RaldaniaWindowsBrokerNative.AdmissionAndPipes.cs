@@ -650,8 +650,8 @@ internal static partial class RaldaniaWindowsBrokerNative
             IntPtr created = CreateNamedPipe(path, openMode,
                 // Byte type, byte read mode, blocking, remote clients rejected.
                 8u,
-                unchecked((uint)maximumInstances), SecurityIdentification,
-                SecurityIdentification, unchecked((uint)timeoutMilliseconds),
+                unchecked((uint)maximumInstances), 65536u,
+                65536u, unchecked((uint)timeoutMilliseconds),
                 ref attributes);
             if (created == InvalidHandleValue) throw new NativeFailure(66);
             // The SafePipeHandle owns the raw handle from here on. If the stream constructor
@@ -713,8 +713,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         IntPtr impersonation = IntPtr.Zero;
         try
         {
-            // TOKEN_QUERY
-            if (!OpenThreadToken(GetCurrentThread(), 8u, true, out impersonation))
+            if (!OpenThreadToken(GetCurrentThread(), TokenQuery, true, out impersonation))
                 throw new NativeFailure(66);
             TokenIdentity clientIdentity = ReadTokenIdentity(impersonation);
             // Exact owner SID proof. Authentication/session must agree too.

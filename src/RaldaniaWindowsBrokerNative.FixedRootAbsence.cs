@@ -130,7 +130,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
       if (firstInstance) openMode |= FileFlagFirstPipeInstance;
       var rawHandle = CreateNamedPipe(rawName, openMode,
           8u, (uint)maximumInstances,
-          SecurityIdentification, SecurityIdentification,
+          65536u, 65536u,
           (uint)timeoutMilliseconds, ref attributes);
       if (rawHandle == InvalidHandleValue) throw new NativeFailure(66);
       var handle = new Microsoft.Win32.SafeHandles.SafePipeHandle(rawHandle, true);
@@ -402,8 +402,8 @@ internal static partial class RaldaniaWindowsBrokerNative {
     long deadline = DeadlineAfter(timeoutMilliseconds);
     while (true) {
       IntPtr existing = CreateFile(@"\\.\pipe\" + pipeLeaf,
-          SeGroupLogonId, 0, IntPtr.Zero, OpenExisting,
-          1114112u, IntPtr.Zero);
+          0xC0000000u, 0, IntPtr.Zero, OpenExisting,
+          SecuritySqosPresent | SecurityIdentification, IntPtr.Zero);
       // A successful open means a pipe with this name already exists, which fails.
       if (existing != InvalidHandleValue) {
         CloseHandle(existing);

@@ -16,7 +16,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         // 0x00101000 combines SYNCHRONIZE, needed for the zero wait in IsProcessAlive, with
         // PROCESS_QUERY_LIMITED_INFORMATION, which is enough for process times, image name and
         // token.
-        IntPtr handle = OpenProcess(0x00101000u, false, unchecked((uint)expected.ProcessId));
+        IntPtr handle = OpenProcess(ProcessSynchronize | ProcessQueryLimitedInformation, false, unchecked((uint)expected.ProcessId));
         if (handle == IntPtr.Zero)
         {
             // ERROR_INVALID_PARAMETER from OpenProcess means no process has this id any more, so
@@ -75,7 +75,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         TokenIdentity currentIdentity)
     {
         int currentProcessId = Process.GetCurrentProcess().Id;
-        IntPtr snapshot = CreateToolhelp32Snapshot(2u, 0u);
+        IntPtr snapshot = CreateToolhelp32Snapshot(ToolhelpSnapshotProcess, 0u);
         if (snapshot == InvalidHandleValue) throw new NativeFailure(66);
         try
         {
@@ -101,7 +101,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                         StringComparison.OrdinalIgnoreCase))
                 {
                     IntPtr handle = OpenProcess(
-                        0x00101000u,
+                        ProcessSynchronize | ProcessQueryLimitedInformation,
                         false,
                         entry.ProcessId);
                     if (handle != IntPtr.Zero)
@@ -199,8 +199,8 @@ internal static partial class RaldaniaWindowsBrokerNative
                 0xC0000000u,
                 0u,
                 IntPtr.Zero,
-                3u,
-                0x00110000u,
+                OpenExisting,
+                SecuritySqosPresent | SecurityIdentification,
                 IntPtr.Zero);
             if (handle != InvalidHandleValue)
             {
@@ -262,11 +262,11 @@ internal static partial class RaldaniaWindowsBrokerNative
         IntPtr impersonatedToken = IntPtr.Zero;
         try
         {
-            // 8 is TOKEN_QUERY. OpenAsSelf is true, so the token is opened with this process's own
+            // OpenAsSelf is true, so the token is opened with this process's own
             // access and not the client's.
             if (!OpenThreadToken(
                     GetCurrentThread(),
-                    8u,
+                    TokenQuery,
                     true,
                     out impersonatedToken))
             {
@@ -604,7 +604,7 @@ internal static partial class RaldaniaWindowsBrokerNative
     private static TokenIdentity ReadCurrentIdentity()
     {
         IntPtr token;
-        if (!OpenProcessToken(GetCurrentProcess(), 8u, out token))
+        if (!OpenProcessToken(GetCurrentProcess(), TokenQuery, out token))
         {
             throw new NativeFailure(65);
         }
@@ -901,7 +901,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         string imagePath = ReadNormalizedProcessImagePath(processHandle);
 
         IntPtr token;
-        if (!OpenProcessToken(processHandle, 8u, out token))
+        if (!OpenProcessToken(processHandle, TokenQuery, out token))
         {
             throw new NativeFailure(65);
         }
@@ -1015,7 +1015,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         // signaled and has exited, and any other result is fatal.
         uint wait = WaitForSingleObject(processHandle, 0u);
         if (wait == WaitTimeout) return true;
-        if (wait == 0u) return false;
+        if (wait == WaitObject0) return false;
         throw new NativeFailure(65);
     }
 
@@ -1057,7 +1057,7 @@ internal static partial class RaldaniaWindowsBrokerNative
 
     private static int GetParentProcessId(int processId)
     {
-        IntPtr snapshot = CreateToolhelp32Snapshot(2u, 0u);
+        IntPtr snapshot = CreateToolhelp32Snapshot(ToolhelpSnapshotProcess, 0u);
         if (snapshot == InvalidHandleValue) throw new NativeFailure(65);
         try
         {

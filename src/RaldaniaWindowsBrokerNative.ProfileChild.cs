@@ -63,7 +63,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                                     // A release is refused unless it names the current adoption,
                                     // no lease is active, and the revocation event has already
                                     // been signalled.
-                                    if (adoption == 0 || value[2] != adoption || AccountLease || WaitForSingleObject(revocation, 0) != 0)
+                                    if (adoption == 0 || value[2] != adoption || AccountLease || WaitForSingleObject(revocation, 0) != WaitObject0)
                                     {
                                         throw new IOException("profile_account_release_uncertain");
                                     }
@@ -138,7 +138,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(executable), "..", "..", ".."));
             Home = RuntimeCanonicalHome(RuntimeString(value, "home")); string recordedRoot = RuntimeString(value, "root");
             if (!string.Equals(root, recordedRoot, StringComparison.OrdinalIgnoreCase) || !string.Equals(executable, Path.Combine(root, "connector", "claude-code", "client", "raldania_windows_broker_native.exe"), StringComparison.OrdinalIgnoreCase)) throw new IOException("profile_child_role");
-            ulong budget = 1000;
+            ulong budget = RaldaniaRequestBudget.WarmWorkMs;
             if (!IdleAccount && !ResidentHost && value.ContainsKey("budget_class"))
             {
                 string budgetClass = RuntimeString(value, "budget_class");
@@ -146,7 +146,7 @@ internal static partial class RaldaniaWindowsBrokerNative
                 if (budgetClass == "cold")
                 {
                     if (command != "start-broker") throw new IOException("profile_child_purpose");
-                    budget = 3000;
+                    budget = RaldaniaRequestBudget.ColdPathWorkMs;
                 }
             }
             ulong parsedDeadline;
@@ -267,7 +267,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             if (!ResidentHost) return;
             // Activation must be signalled within the budget while the parent is still alive.
-            if (WaitForSingleObject(activation, (uint)HostStartupBudget(3000)) != 0 || WaitForSingleObject(parentOwner, 0) != WaitTimeout) throw new IOException("profile_resident_activation");
+            if (WaitForSingleObject(activation, (uint)HostStartupBudget(3000)) != WaitObject0 || WaitForSingleObject(parentOwner, 0) != WaitTimeout) throw new IOException("profile_resident_activation");
             RuntimeProfileStartup.CheckDeadline(Deadline);
         }
 
@@ -276,7 +276,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             RuntimeProfileStartup.CheckDeadline(Deadline);
             if (ResidentHost)
             {
-                if (activation == IntPtr.Zero || WaitForSingleObject(activation, 0) != 0) throw new IOException("profile_resident_activation");
+                if (activation == IntPtr.Zero || WaitForSingleObject(activation, 0) != WaitObject0) throw new IOException("profile_resident_activation");
                 Deadline = 0; return;
             }
             // A work child ends startup by closing the work marker it was handed, which tells the
@@ -322,7 +322,7 @@ internal static partial class RaldaniaWindowsBrokerNative
         {
             // Opens with backup semantics for directories and without following reparse points;
             // the handle stays in pins so the object cannot be replaced while it is held.
-            IntPtr value = CreateFile(path, 0x80020000u, directory ? 3U : 1U, IntPtr.Zero, 3, directory ? 0x02200000U : 0x00200000U, IntPtr.Zero);
+            IntPtr value = CreateFile(path, 0x80020000u, directory ? 3U : 1U, IntPtr.Zero, OpenExisting, directory ? 0x02200000U : 0x00200000U, IntPtr.Zero);
             if (value == InvalidHandleValue) throw new IOException("runtime_custody_open");
             pins.Add(value); NonInherited(value);
             Info info; StringBuilder final = new StringBuilder(32768);

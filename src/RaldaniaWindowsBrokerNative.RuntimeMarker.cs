@@ -28,7 +28,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                 } else {
                     // This opens an existing file (disposition 3) with read sharing only. The
                     // access includes READ_CONTROL so the descriptor can be checked.
-                    handle = RaldaniaWindowsBrokerNative.CreateFile(file, 0x80020000u, 1u, IntPtr.Zero, 3u, 0x00200000u, IntPtr.Zero);
+                    handle = RaldaniaWindowsBrokerNative.CreateFile(file, 0x80020000u, 1u, IntPtr.Zero, RaldaniaWindowsBrokerNative.OpenExisting, 0x00200000u, IntPtr.Zero);
                 }
                 if (handle == RaldaniaWindowsBrokerNative.InvalidHandleValue) {
                     throw new IOException("runtime_marker_unavailable");
@@ -251,7 +251,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                         throw new IOException("profile_child_selection");
                     }
                     string workPath = Path.Combine(Home, "state", "runtime", "work.v1");
-                    IntPtr workHandle = CreateFile(workPath, OpenReadAccess, 1u, IntPtr.Zero, 3u, OpenReparsePoint, IntPtr.Zero);
+                    IntPtr workHandle = CreateFile(workPath, OpenReadAccess, 1u, IntPtr.Zero, OpenExisting, OpenReparsePoint, IntPtr.Zero);
                     if (workHandle == InvalidHandleValue) {
                         throw new IOException("profile_child_work_identity");
                     }
@@ -348,7 +348,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                                     // Release is accepted only for the current adoption, with no
                                     // lease held, and only once the revocation signal is already
                                     // set (wait result 0).
-                                    if (adoption == 0 || frame[2] != adoption || AccountLease || WaitForSingleObject(revocation, 0) != 0) {
+                                    if (adoption == 0 || frame[2] != adoption || AccountLease || WaitForSingleObject(revocation, 0) != WaitObject0) {
                                         throw new IOException("profile_account_release_uncertain");
                                     }
                                     if (!CloseHandle(revocation)) {
@@ -448,7 +448,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
             }
             // Plain work gets 1000 ms, or 3000 ms for the "cold" class, which only start-broker
             // may use.
-            ulong workLimit = 1000;
+            ulong workLimit = RaldaniaRequestBudget.WarmWorkMs;
             if (!IdleAccount && !ResidentHost && request.ContainsKey("budget_class")) {
                 string budgetClass = RuntimeString(request, "budget_class");
                 if (budgetClass != "warm" && budgetClass != "cold") {
@@ -458,7 +458,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                     if (command != "start-broker") {
                         throw new IOException("profile_child_purpose");
                     }
-                    workLimit = 3000;
+                    workLimit = RaldaniaRequestBudget.ColdPathWorkMs;
                 }
             }
             ulong deadline;
@@ -636,7 +636,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
             }
             // Activation must be signaled within the remaining host budget (at most 3000 ms) while
             // the parent is still running.
-            if (WaitForSingleObject(activation, (uint)HostStartupBudget(3000)) != 0 || WaitForSingleObject(parentOwner, 0) != WaitTimeout) {
+            if (WaitForSingleObject(activation, (uint)HostStartupBudget(3000)) != WaitObject0 || WaitForSingleObject(parentOwner, 0) != WaitTimeout) {
                 throw new IOException("profile_resident_activation");
             }
             RuntimeProfileStartup.CheckDeadline(Deadline);
@@ -645,7 +645,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         internal static void CompleteHostStartup() {
             RuntimeProfileStartup.CheckDeadline(Deadline);
             if (ResidentHost) {
-                if (activation == IntPtr.Zero || WaitForSingleObject(activation, 0) != 0) {
+                if (activation == IntPtr.Zero || WaitForSingleObject(activation, 0) != WaitObject0) {
                     throw new IOException("profile_resident_activation");
                 }
                 // Setting Deadline to 0 closes the startup window, so HostStartupBudget throws

@@ -26,7 +26,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                 // sharing but no delete sharing, so no folder on the path can be renamed or
                 // removed while the lock is held. The flags open the directory itself without
                 // following a reparse point.
-                IntPtr pin = CreateFile(directory, 0x00120080u, 3u, IntPtr.Zero, 3u, 0x02200000u, IntPtr.Zero);
+                IntPtr pin = CreateFile(directory, 0x00120080u, 3u, IntPtr.Zero, RaldaniaWindowsBrokerNative.OpenExisting, 0x02200000u, IntPtr.Zero);
                 if (pin == InvalidHandleValue) throw new IOException("runtime_owner_directory");
                 directoryPins.Add(pin); NonInherited(pin);
                 StringBuilder final = new StringBuilder(32768);
@@ -113,7 +113,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                     // 0 means signaled and 128 means the previous owner died holding the mutex;
                     // both leave this thread owning it. Any other result leaves the lock unowned,
                     // so acquired stays false.
-                    if (wait != 0 && wait != 128) {
+                    if (wait != WaitObject0 && wait != 128) {
                         Outcome = wait == WaitTimeout ? Result.Timeout : Result.Failed;
                         return;
                     }
@@ -274,7 +274,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         }
         internal static Dictionary<string, object> ReadRecord(string file) {
             RuntimeOrdinary(file, false, false);
-            IntPtr handle = CreateFile(file, 0x80000000u | 0x00020000u, 1u, IntPtr.Zero, 3u, 0x00200000u, IntPtr.Zero);
+            IntPtr handle = CreateFile(file, 0x80000000u | 0x00020000u, 1u, IntPtr.Zero, RaldaniaWindowsBrokerNative.OpenExisting, 0x00200000u, IntPtr.Zero);
             if (handle == InvalidHandleValue) throw new IOException("runtime_owner_record_open");
             try {
                 NonInherited(handle);
@@ -297,7 +297,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
         }
         internal static IntPtr OpenWriteMarker(string file, string expected) {
             IntPtr handle = CreateFile(file, 0x80000000u | 0x40000000u | 0x00020000u, 1u, IntPtr.Zero,
-                3u, 0x00200000u, IntPtr.Zero);
+                RaldaniaWindowsBrokerNative.OpenExisting, 0x00200000u, IntPtr.Zero);
             if (handle == InvalidHandleValue) {
                 // Error 32 (sharing violation) means another process holds the marker, which is
                 // reported as busy.
@@ -413,7 +413,7 @@ internal static partial class RaldaniaWindowsBrokerNative {
                     !String.Equals(selectedRoot, Path.Combine(Home, "runtime", RuntimeString(selected, "version")),
                     StringComparison.OrdinalIgnoreCase)) throw new IOException("profile_child_selection");
                 IntPtr workHandle = CreateFile(Path.Combine(Home, "state", "runtime", "work.v1"), 0x80000000u | 0x00020000u,
-                    1, IntPtr.Zero, 3, 0x00200000u, IntPtr.Zero);
+                    1, IntPtr.Zero, OpenExisting, 0x00200000u, IntPtr.Zero);
                 if (workHandle == InvalidHandleValue) throw new IOException("profile_child_work_identity");
                 try {
                     RuntimeProfileChild.Info workInfo;
