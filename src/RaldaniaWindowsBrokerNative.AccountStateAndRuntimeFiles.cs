@@ -141,11 +141,10 @@ internal static partial class RaldaniaWindowsBrokerNative
                 wrapperProof,
                 wrapperIdentity
             );
-            Process brokerProcess = Process.GetCurrentProcess();
             // The installation root is taken from this executable's path. The managed loop
             // re-derives it for every request and treats any change as an error.
             string installationRoot = RuntimeBrokerHome(
-                brokerProcess.MainModule.FileName
+                Process.GetCurrentProcess().MainModule.FileName
             );
             authority = new RaldaniaAccountFileBoundary(
                 installationRoot,
@@ -1010,8 +1009,7 @@ internal static partial class RaldaniaWindowsBrokerNative
             throw new IOException("runtime_record_size");
         }
         // The decoder throws on invalid UTF-8 and writes no byte-order mark.
-        UTF8Encoding strict = new UTF8Encoding(false, true);
-        return RuntimeParse(File.ReadAllText(file, strict));
+        return RuntimeParse(File.ReadAllText(file, new UTF8Encoding(false, true)));
     }
 
     private static void RuntimeWriteNew(string file, object value)

@@ -51,12 +51,10 @@ internal static partial class RaldaniaWindowsBrokerNative
             var security = new MutexSecurity();
             using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent())
             {
-                security.SetOwner((System.Security.Principal.IdentityReference)identity.User);
+                security.SetOwner(identity.User);
                 security.SetAccessRuleProtection(true, false);
-                // WindowsIdentity.User is a SecurityIdentifier, which is the
-                // stable reference type for this mutex ACL operation.
                 security.AddAccessRule(new MutexAccessRule(
-                    (System.Security.Principal.IdentityReference)identity.User,
+                    identity.User,
                     MutexRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             }
             // The lock name hashes the lower-cased canonical home. Two spellings of the same root
